@@ -111,7 +111,7 @@ public class Plugin : BaseUnityPlugin
     {
         Logger.LogDebug("Unpatching...");
 
-        Harmony?.UnpatchSelf();
+        Harmony?.UnpatchAll(Harmony.Id);
 
         Logger.LogDebug("Finished unpatching!");
     }

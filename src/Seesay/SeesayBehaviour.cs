@@ -5,7 +5,6 @@ using UnityEngine;
 using LethalGrace;
 using UnityEngine.Video;
 using UnityEngine.UI;
-using UnityEngine.Networking;
 using HarmonyLib;
 
 namespace SeesayEntity
