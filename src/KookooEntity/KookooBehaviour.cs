@@ -862,4 +862,21 @@ namespace KookooEntity
             scanAttackRoot.SetActive(false);
         }
     }
+
+    [HarmonyLib.HarmonyPatch(typeof(HUDManager), "PingScan_performed")]
+    public class KookooScanPatch
+    {
+        static bool Prefix()
+        {
+            KookooBehaviour kookoo = UnityEngine.Object.FindObjectOfType<KookooBehaviour>();
+            if (kookoo == null) return true;
+            if (kookoo.IsScanBlocked())
+            {
+                kookoo.PlayScanError();
+                return false;
+            }
+            kookoo.TryTriggerScanAttack();
+            return !kookoo.IsScanBlocked();
+        }
+    }
 }
