@@ -28,12 +28,11 @@ namespace UnityEngine
                     Call(behaviour, "Update");
         }
 
-        // A new, empty world: no objects, no scene listeners, no time.
+        // A new, empty world: no objects and no scene listeners.
         public static void Reset()
         {
             GameObject.all.Clear();
             SceneManagement.SceneManager.ClearListeners();
-            Time.frameCount = 0;
         }
 
         private static IEnumerable<Behaviour> Running() =>
