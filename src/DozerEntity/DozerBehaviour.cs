@@ -80,7 +80,6 @@ namespace DozerEntity
                 Debug.Log("Dozer DEBUG: раунд завершён");
                 dozerAllowedThisRound = false;
                 timer = 0f;
-                if (currentState != DozerState.Hidden) Hide();
             }
 
             wasOnMoon = isOnMoon;

@@ -35,8 +35,7 @@ namespace UnityEngine
             SceneManagement.SceneManager.ClearListeners();
         }
 
-        private static IEnumerable<Behaviour> Running() =>
-            GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<Behaviour>().Where(b => b.enabled);
+        private static IEnumerable<Behaviour> Running() => Object.FindObjectsOfType<Behaviour>().Where(b => b.enabled);
 
         // Unity's magic methods are private: they are found and called by reflection.
         internal static void Call(object target, string name)
