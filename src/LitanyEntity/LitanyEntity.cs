@@ -75,7 +75,7 @@ namespace LitanyEntity
             AudioSource[] all = FindObjectsOfType<AudioSource>();
             foreach (AudioSource src in all)
             {
-                if (src == null) continue;
+                if (src == null || src.volume == 0f) continue;
                 if (src == videoAudioSource) continue; // не трогаем канал скримера
                 mutedSources[src] = src.volume;
                 src.volume = 0f;

@@ -751,7 +751,7 @@ namespace SeesayEntity
             
             foreach (AudioSource src in Object.FindObjectsOfType<AudioSource>())
             {
-                if (src == null || src == videoAudioSource) continue;
+                if (src == null || src == videoAudioSource || src.volume == 0f) continue;
                 mutedAudioSources[src] = src.volume;
                 src.volume = 0f;
             }
