@@ -302,9 +302,9 @@ namespace LitanyEntity
                     if (videoFinished)
                     {
                         videoImage.color = new Color(1, 1, 1, 0);
-                        GameNetcodeStuff.PlayerControllerB pLocal = GameNetworkManager.Instance?.localPlayerController;
-                        if (pLocal != null)
-                            pLocal.KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown, 1);
+                        GameNetcodeStuff.PlayerControllerB localPlayer = GameNetworkManager.Instance?.localPlayerController;
+                        if (localPlayer != null)
+                            localPlayer.KillPlayer(Vector3.zero, true, CauseOfDeath.Unknown, 1);
                         Hide();
                     }
                     break;

@@ -149,15 +149,15 @@ namespace SeesayEntity
             canvas.sortingOrder = 200;
             
             videoTexture = new RenderTexture(1920, 1080, 0);
-            GameObject playerGO = new GameObject("SeesayVideoPlayer");
-            playerGO.transform.SetParent(canvas.transform, false);
-            videoPlayer = playerGO.AddComponent<VideoPlayer>();
+            GameObject videoPlayerGO = new GameObject("SeesayVideoPlayer");
+            videoPlayerGO.transform.SetParent(canvas.transform, false);
+            videoPlayer = videoPlayerGO.AddComponent<VideoPlayer>();
             videoPlayer.playOnAwake = false;
             videoPlayer.renderMode = VideoRenderMode.RenderTexture;
             videoPlayer.targetTexture = videoTexture;
             videoPlayer.loopPointReached += OnVideoFinished;
             
-            videoAudioSource = playerGO.AddComponent<AudioSource>();
+            videoAudioSource = videoPlayerGO.AddComponent<AudioSource>();
             videoAudioSource.playOnAwake = false;
             videoAudioSource.spatialBlend = 0f;
             videoAudioSource.volume = 1f;
@@ -310,10 +310,10 @@ namespace SeesayEntity
                         seesayObject.transform.position = frozenWorldPos + shakeOffset;
                         if (mainCamera != null)
                         {
-                            Vector3 dir2 = mainCamera.transform.position - seesayObject.transform.position;
-                            if (dir2.sqrMagnitude > 0.001f)
+                            Vector3 direction = mainCamera.transform.position - seesayObject.transform.position;
+                            if (direction.sqrMagnitude > 0.001f)
                             {
-                                seesayObject.transform.rotation = Quaternion.LookRotation(dir2, Vector3.up);
+                                seesayObject.transform.rotation = Quaternion.LookRotation(direction, Vector3.up);
                             }
                         }
                         AnimateOpening(player);
@@ -600,13 +600,13 @@ namespace SeesayEntity
             }
             
             // Проверяем ItemOnlySlot
-            if (player.ItemOnlySlot is FlashlightItem f && f.isBeingUsed)
+            if (player.ItemOnlySlot is FlashlightItem onlySlotFlashlight && onlySlotFlashlight.isBeingUsed)
             {
                 return true;
             }
             
             // Проверяем currentlyHeldObjectServer
-            if (player.currentlyHeldObjectServer is FlashlightItem f2 && f2.isBeingUsed)
+            if (player.currentlyHeldObjectServer is FlashlightItem heldFlashlight && heldFlashlight.isBeingUsed)
             {
                 return true;
             }
