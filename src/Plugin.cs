@@ -36,7 +36,7 @@ public class Plugin : BaseUnityPlugin
         KookooCooldownTime = Config.Bind("Kookoo", "CooldownTime", 60f, "Cooldown before Kookoo can appear again");
         KookooAppearDuration = Config.Bind("Kookoo", "AppearDuration", 2f, "Time Kookoo shows the number before counting");
         KookooCountInterval = Config.Bind("Kookoo", "CountInterval", 1f, "Time between each count");
-        KookooScanAttackChance = Config.Bind("Kookoo", "ScanAttackChance", 1, "1 in X chance of Kookoo appearing on scan");
+        KookooScanAttackChance = Config.Bind("Kookoo", "ScanAttackChance", 1, "Chance of Kookoo appearing on scan (0-100)");
         KookooScanBlockDuration = Config.Bind("Kookoo", "ScanBlockDuration", 30f, "How long scan is blocked after Kookoo attack");
 
         LitanySpawnChance = Config.Bind("Litany", "SpawnChance", 35, "Chance of Litany appearing each round (0-100)");

@@ -489,6 +489,7 @@ namespace LitanyEntity
         {
             if (currentState != LitanyState.Hidden) return;
             isOnCooldown = false;
+            litanyAllowedThisRound = true;
             timer = nextAppearTime + 1f;
         }
 

@@ -52,5 +52,17 @@ namespace LethalGrace.Tests
                 Assert.Equal(0.8f, shipSound.volume);
             }
         }
+
+        [Fact]
+        public void LitanyForcedToAppearComesInARoundItsChanceRefused()
+        {
+            Boot();
+            Plugin.LitanyMinSpawnTime.Value = Plugin.LitanyMaxSpawnTime.Value = 100f;
+            Program.Land("Experimentation");
+            Assert.False(RunUntil(() => Shown("LitanyRoot"), 1f));
+
+            Object.FindObjectOfType<LitanyEntity.LitanyBehaviour>().ForceAppear();
+            Assert.True(RunUntil(() => Shown("LitanyRoot"), 1f));
+        }
     }
 }
