@@ -57,7 +57,6 @@ namespace LethalGrace.Tests
         public void LitanyForcedToAppearComesInARoundItsChanceRefused()
         {
             Boot();
-            Plugin.LitanyMinSpawnTime.Value = Plugin.LitanyMaxSpawnTime.Value = 100f;
             Program.Land("Experimentation");
             Assert.False(RunUntil(() => Shown("LitanyRoot"), 1f));
 
